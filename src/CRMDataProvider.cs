@@ -117,9 +117,7 @@ namespace CRMDataProvider
                 contact["lastname"] = name;
             }
             contact["telephone1"] = ani;
-            // This always uses the on-premises proxy, unlike the queries above that check
-            // isOnlineCRM.
-            Guid id = CrmServiceClient.OrganizationServiceProxy.Create(contact);
+            Guid id = CrmServiceClient.Create(contact);
             return id;
         }
 
@@ -231,8 +229,8 @@ namespace CRMDataProvider
         }
 
         /// <summary>
-        /// No lookup fills contacts, so the list is always empty: the subject is always "Unknown
-        /// User" and no sender party is linked.
+        /// The caller is looked up among the leads by the ANI: one match is named in the subject and
+        /// linked as the sender; otherwise the subject is "Unknown User" and no sender party is linked.
         /// </summary>
         public void saveActivity(string ani, int duration)
         {
@@ -242,7 +240,7 @@ namespace CRMDataProvider
 
             string fromCallObjectType = "lead"; 
             
-            List<Contact> contacts = new List<Contact>();
+            List<Contact> contacts = GetContacts(ani, null, null);
 
             if (contacts == null || contacts.Count == 0)
             {

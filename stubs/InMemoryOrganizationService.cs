@@ -61,7 +61,7 @@ namespace Stubs
         {
             string name = (string)query.Attribute("name");
             IEnumerable<Entity> matches = records.TryGetValue(name, out var table) ? table.Values.Where(e => Matches(e, query)) : Enumerable.Empty<Entity>();
-            foreach (XElement order in query.Elements("order"))
+            foreach (XElement order in query.Elements("order").Reverse()) // a stable sort, last key first, so the first order leads
             {
                 Func<Entity, string> key = e => e.Contains((string)order.Attribute("attribute")) ? Text(e[(string)order.Attribute("attribute")]) : "";
                 matches = (string)order.Attribute("descending") == "true"

@@ -156,14 +156,14 @@ namespace CRMDataProvider
                 }
                 else
                 {
-                    activity["from"] = Guid.Empty;
+                    activity["from"] = new Entity[0];
                 }
 
                 if (direction)
                 {
                     // For a true direction the parties are swapped, so the agent becomes the
                     // sender and the lead or contact the recipient; when no entity is known, "to"
-                    // ends up holding Guid.Empty.
+                    // ends up as an empty party list.
                     object to = activity["to"];
                     activity["to"] = activity["from"];
                     activity["from"] = to;
@@ -211,7 +211,7 @@ namespace CRMDataProvider
             else
             {
                 Entity fromCall = new Entity("activityparty");
-                act["from"] =Guid.Empty;
+                act["from"] =new Entity[0];
             }
             try
             {
@@ -291,7 +291,7 @@ namespace CRMDataProvider
             else
             {
                 Entity fromCall = new Entity("activityparty");
-                act["from"] = Guid.Empty;
+                act["from"] = new Entity[0];
 
             }
             try

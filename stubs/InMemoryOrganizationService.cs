@@ -20,6 +20,9 @@ namespace Stubs
 
         public Guid Create(Entity entity)
         {
+            foreach (string party in new[] { "to", "from" }) // party lists hold activityparty records only
+                if (entity.Contains(party) && !(entity[party] is Entity[] || entity[party] is EntityCollection))
+                    throw new InvalidOperationException("Incorrect type of attribute value for party list " + party);
             Guid id = entity.Id != Guid.Empty ? entity.Id : Guid.NewGuid();
             Entity stored = Project(entity, null);
             stored.Id = id;

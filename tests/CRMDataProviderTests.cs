@@ -111,12 +111,15 @@ public class CRMDataProviderTests
 
         provider.saveActivity(lead, "lead", "555", 4, true, "Callback promised");
         provider.saveActivity(lead, "lead", "555", 2, false, "");
+        provider.saveActivity(Guid.Empty, "lead", "556", 1, true, null);
 
         Entity outgoing = Call(4), incoming = Call(2);
         Assert.Equal(("Auto activity for 555", true, "Callback promised"), ((string)outgoing["subject"], (bool)outgoing["directioncode"], (string)outgoing["description"]));
         Assert.Equal(("systemuser", agent, "lead", lead), (Party(outgoing, "from").LogicalName, Party(outgoing, "from").Id, Party(outgoing, "to").LogicalName, Party(outgoing, "to").Id));
         Assert.Equal(DefaultWrapUp, incoming["description"]);
         Assert.Equal((lead, agent), (Party(incoming, "from").Id, Party(incoming, "to").Id));
+        Assert.Equal(agent, Party(Call(1), "from").Id);
+        Assert.Empty((Entity[])Call(1)["to"]);
     }
 
     [Fact]
@@ -128,8 +131,12 @@ public class CRMDataProviderTests
         CRMDataProvider.PhoneCall call = provider.CreateActivity("555");
         call.CallTo = agent;
         provider.saveActivity(call, 3);
+        CRMDataProvider.PhoneCall unknown = provider.CreateActivity("999");
+        unknown.CallTo = agent;
+        provider.saveActivity(unknown, 1);
 
-        Assert.Equal("Unknown user", provider.CreateActivity("999").Subject);
+        Assert.Equal("Unknown user", Call(1)["subject"]);
+        Assert.Empty((Entity[])Call(1)["from"]);
         Entity saved = Call(3);
         Assert.Equal("Call from Ana Lopez", saved["subject"]);
         Assert.Equal(new EntityReference("contact", lead), Party(saved, "from"));
@@ -150,7 +157,7 @@ public class CRMDataProviderTests
         Assert.Equal(new EntityReference("lead", lead), Party(known, "from"));
         Assert.Equal(agent, Party(known, "to").Id);
         Assert.Equal("Unknown User, ANI =999", unknown["subject"]);
-        Assert.Equal(Guid.Empty, unknown["from"]);
+        Assert.Empty((Entity[])unknown["from"]);
     }
 
     [Theory]

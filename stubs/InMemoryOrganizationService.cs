@@ -66,7 +66,8 @@ namespace Stubs
             IEnumerable<Entity> matches = records.TryGetValue(name, out var table) ? table.Values.Where(e => Matches(e, query)) : Enumerable.Empty<Entity>();
             foreach (XElement order in query.Elements("order").Reverse()) // a stable sort, last key first, so the first order leads
             {
-                Func<Entity, string> key = e => e.Contains((string)order.Attribute("attribute")) ? Text(e[(string)order.Attribute("attribute")]) : "";
+                string attribute = (string)order.Attribute("attribute");
+                Func<Entity, string> key = e => e.Contains(attribute) ? Text(e[attribute]) : "";
                 matches = (string)order.Attribute("descending") == "true"
                     ? matches.OrderByDescending(key, StringComparer.OrdinalIgnoreCase)
                     : matches.OrderBy(key, StringComparer.OrdinalIgnoreCase);

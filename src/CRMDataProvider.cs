@@ -23,7 +23,7 @@ namespace CRMDataProvider
             // The web proxy client is set only for online organisations; every query below picks
             // the matching proxy from this flag, so both proxies never need to be checked at call
             // time.
-            this.isOnlineCRM = (this.CrmServiceClient.OrganizationWebProxyClient != null) ? true : false;           
+            this.isOnlineCRM = this.CrmServiceClient.OrganizationWebProxyClient != null;           
         }
 
         public Dictionary<string, string> GetMatchedRecords(string xml)
@@ -117,8 +117,7 @@ namespace CRMDataProvider
                 contact["lastname"] = name;
             }
             contact["telephone1"] = ani;
-            Guid id = CrmServiceClient.Create(contact);
-            return id;
+            return CrmServiceClient.Create(contact);
         }
 
         /// <summary>
@@ -179,7 +178,7 @@ namespace CRMDataProvider
                     stateRequest.EntityMoniker = new EntityReference("phonecall", phnID);
                     stateRequest.State = new OptionSetValue(1);
                     stateRequest.Status = new OptionSetValue(4);
-                    SetStateResponse stateResponse = (SetStateResponse)CrmServiceClient.Execute(stateRequest);
+                    CrmServiceClient.Execute(stateRequest);
                 }
                 catch (Exception ex)
                 {
@@ -210,7 +209,6 @@ namespace CRMDataProvider
             }
             else
             {
-                Entity fromCall = new Entity("activityparty");
                 act["from"] =new Entity[0];
             }
             try
@@ -220,7 +218,7 @@ namespace CRMDataProvider
                 stateRequest.EntityMoniker = new EntityReference("phonecall",phnID);
                 stateRequest.State =new OptionSetValue(1 );
                 stateRequest.Status = new OptionSetValue(4);
-                SetStateResponse stateResponse = (SetStateResponse)CrmServiceClient.Execute(stateRequest);
+                CrmServiceClient.Execute(stateRequest);
             }
             catch (Exception ex)
             {
@@ -290,7 +288,6 @@ namespace CRMDataProvider
             }
             else
             {
-                Entity fromCall = new Entity("activityparty");
                 act["from"] = new Entity[0];
 
             }
@@ -302,7 +299,7 @@ namespace CRMDataProvider
                 stateRequest.EntityMoniker = new EntityReference("phonecall",phnID);
                 stateRequest.State =new OptionSetValue(1 );
                 stateRequest.Status = new OptionSetValue(4);
-                SetStateResponse stateResponse = (SetStateResponse)CrmServiceClient.Execute(stateRequest);
+                CrmServiceClient.Execute(stateRequest);
             }
             catch (Exception ex)
             {

@@ -55,7 +55,7 @@ namespace CRMDataProvider
             return lookUpData;
         }
 
-        public List<Contact> GetContacts(string firstName, string lastName, string dob) 
+        public List<Contact> GetContacts(string phoneNumber, string lastName, string dob) 
         {
             string fetch = "<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>" +
                             "<entity name='lead'>" +
@@ -65,7 +65,7 @@ namespace CRMDataProvider
                             "<order attribute='fullname' descending='false' />" +
                             "<filter type='and'>" +
                              "<filter type='or'>" +
-                             "<condition attribute='telephone1' operator='eq' value='" + System.Security.SecurityElement.Escape(firstName) + "' />" +
+                             "<condition attribute='telephone1' operator='eq' value='" + System.Security.SecurityElement.Escape(phoneNumber) + "' />" +
                              "</filter>" +
                             "</filter>" +
                            "</entity>" +
@@ -105,12 +105,12 @@ namespace CRMDataProvider
             // The last space-separated word becomes lastname and the rest becomes firstname, e.g.
             // "Ana Maria Lopez" gives first "Ana Maria" and last "Lopez". A single word is stored
             // as lastname only. Repeated spaces produce empty words.
-            string[] arrLName = name.Split(' ');
-            if (arrLName.Length > 1)
+            string[] nameWords = name.Split(' ');
+            if (nameWords.Length > 1)
             {
-                contact["lastname"] = arrLName[arrLName.Length - 1];
-                Array.Resize(ref arrLName, arrLName.Length - 1);
-                contact["firstname"] = string.Join(" ", arrLName);
+                contact["lastname"] = nameWords[nameWords.Length - 1];
+                Array.Resize(ref nameWords, nameWords.Length - 1);
+                contact["firstname"] = string.Join(" ", nameWords);
             }
             else
             {
